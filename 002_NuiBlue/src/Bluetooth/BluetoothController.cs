@@ -199,7 +199,7 @@ namespace NuiBlue.Bluetooth
             {
 
                 _storagePath = Environment.GetFolderPath(specialFolder);
-                _storagePath = _storagePath + "\\bluetoothData\\" + DateTime.Today.ToShortDateString();
+                _storagePath = Path.Combine(_storagePath, "bluetoothData", DateTime.Today.ToShortDateString());
                 if (!Directory.Exists(_storagePath))
                 {
                     DirectoryInfo path = Directory.CreateDirectory(_storagePath);
