@@ -21,6 +21,11 @@ namespace Example
             phone.downloadData(false, BluetoothController.Type.image, null, null);
             phone.uploadData(false, BluetoothController.Type.image, null, files);
 
+            BluetoothTransfer.BluetoothController first = new BluetoothTransfer.BluetoothController(args[0], "example", args[1]);
+            first.imageDownloaded += (sender, e) => Console.WriteLine("image " + e.FileName + " from " + e.UserId + " to " + e.FilePath);
+            first.imageUploaded += (sender, device) => Console.WriteLine("image uploaded to " + device);
+            first.StatusUpdate += (sender, status) => Console.WriteLine("status: " + status);
+            first.quickDownload();
         }
     }
 }

@@ -131,7 +131,7 @@ namespace BluetoothTransfer
             // Images are stored under MyPictures\bluetoothimages\<name>, one subfolder per name
             // given to the constructor.
             storagePath = Environment.GetFolderPath(specialFolder);
-            storagePath = storagePath + "\\bluetoothimages\\"+name;
+            storagePath = Path.Combine(storagePath, "bluetoothimages", name);
 
             // Parse throws on an address string it cannot read, so construction fails before any
             // folders are created or loaded.
