@@ -59,11 +59,7 @@ namespace Brecham.Obex
             ObexPacket response = Send(request, 0);
             while (true)
             {
-                foreach (var header in response.Headers)
-                {
-                    if (header.Key == ObexPacket.Body || header.Key == ObexPacket.EndOfBody)
-                        destination.Write(header.Value, 0, header.Value.Length);
-                }
+                response.WriteBody(destination);
                 if (response.Code != ObexPacket.Continue)
                     break;
                 response = Send(NewRequest(ObexPacket.GetFinal), 0);

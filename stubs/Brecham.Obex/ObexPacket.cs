@@ -63,6 +63,18 @@ namespace Brecham.Obex
             return value == null ? null : Encoding.BigEndianUnicode.GetString(value).TrimEnd('\0');
         }
 
+        /// <summary>
+        /// Writes the bytes of the Body and End-of-Body headers to destination.
+        /// </summary>
+        public void WriteBody(Stream destination)
+        {
+            foreach (var header in Headers)
+            {
+                if (header.Key == Body || header.Key == EndOfBody)
+                    destination.Write(header.Value, 0, header.Value.Length);
+            }
+        }
+
         public int Size
         {
             get

@@ -162,11 +162,7 @@ namespace Phone
                 else if (request.Code == ObexPacket.Put || request.Code == ObexPacket.PutFinal)
                 {
                     putName = request.GetText(ObexPacket.Name) ?? putName;
-                    foreach (var header in request.Headers)
-                    {
-                        if (header.Key == ObexPacket.Body || header.Key == ObexPacket.EndOfBody)
-                            putBody.Write(header.Value);
-                    }
+                    request.WriteBody(putBody);
                     if (request.Code == ObexPacket.Put)
                     {
                         response.Code = ObexPacket.Continue;
