@@ -82,7 +82,7 @@ namespace Brecham.Obex
                 int size = 3 + Fields.Length;
                 foreach (var header in Headers)
                 {
-                    size += (header.Key & 0xC0) < 0x80 ? 3 + header.Value.Length : 1 + header.Value.Length;
+                    size += (HasLengthField(header.Key) ? 3 : 1) + header.Value.Length;
                 }
                 return size;
             }
@@ -90,15 +90,16 @@ namespace Brecham.Obex
 
         public void Write(Stream stream)
         {
-            MemoryStream packet = new MemoryStream();
+            int size = Size;
+            MemoryStream packet = new MemoryStream(size);
             packet.WriteByte(Code);
-            packet.WriteByte((byte)(Size >> 8));
-            packet.WriteByte((byte)Size);
+            packet.WriteByte((byte)(size >> 8));
+            packet.WriteByte((byte)size);
             packet.Write(Fields, 0, Fields.Length);
             foreach (var header in Headers)
             {
                 packet.WriteByte(header.Key);
-                if ((header.Key & 0xC0) < 0x80)
+                if (HasLengthField(header.Key))
                 {
                     packet.WriteByte((byte)((3 + header.Value.Length) >> 8));
                     packet.WriteByte((byte)(3 + header.Value.Length));
@@ -128,11 +129,19 @@ namespace Brecham.Obex
             {
                 byte id = rest[at];
                 int length = (id & 0xC0) == 0x80 ? 2 : (id & 0xC0) == 0xC0 ? 5 : (rest[at + 1] << 8) | rest[at + 2];
-                int valueAt = (id & 0xC0) < 0x80 ? at + 3 : at + 1;
+                int valueAt = HasLengthField(id) ? at + 3 : at + 1;
                 packet.Add(id, rest[valueAt..(at + length)]);
                 at += length;
             }
             return packet;
+        }
+
+        /// <summary>
+        /// Text and byte-sequence headers carry a 2-byte length; one- and four-byte ones don't.
+        /// </summary>
+        private static bool HasLengthField(byte id)
+        {
+            return (id & 0xC0) < 0x80;
         }
     }
 }

@@ -33,18 +33,16 @@ namespace InTheHand.Net
     }
 
     /// <summary>
-    /// A service on a device.
+    /// A service on a device. The stand-in phone offers only file transfer, so the service is
+    /// not kept.
     /// </summary>
     public class BluetoothEndPoint
     {
         public BluetoothEndPoint(BluetoothAddress address, Guid service)
         {
             Address = address;
-            Service = service;
         }
 
         public BluetoothAddress Address { get; private set; }
-
-        public Guid Service { get; private set; }
     }
 }

@@ -9,9 +9,7 @@ namespace Phone
     {
         public static void Main(string[] args)
         {
-            int colon = args[1].LastIndexOf(':');
-            IPEndPoint at = new IPEndPoint(IPAddress.Parse(args[1].Substring(0, colon)), int.Parse(args[1].Substring(colon + 1)));
-            int port = new StandInPhone(args[0], at, args[2], args[3]).Start();
+            int port = new StandInPhone(args[0], IPEndPoint.Parse(args[1]), args[2], args[3]).Start();
             Console.WriteLine("Phone " + args[2] + " serving " + args[0] + " on port " + port);
             Thread.Sleep(Timeout.Infinite);
         }
