@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using NuiBlue.Bluetooth;
 using Xunit;
 
@@ -75,8 +79,22 @@ namespace NuiBlue.Tests
                 Controller(unpaired, "9999").getFolders(false);
             }
             Controller(unpaired, TestPhone.Pin).getFolders(false);
+            TcpListener refusing = new TcpListener(IPAddress.Loopback, 0);
+            refusing.Start();
+            Environment.SetEnvironmentVariable("BLUETOOTH_PHONE", refusing.LocalEndpoint.ToString());
+            Task.Run(() =>
+            {
+                // Pairs, then drops the link instead of answering the OBEX connect.
+                using (TcpClient client = refusing.AcceptTcpClient())
+                {
+                    new StreamReader(client.GetStream()).ReadLine();
+                    client.GetStream().Write(Encoding.UTF8.GetBytes("OK\n"));
+                }
+            });
+            Controller(Address, TestPhone.Pin).getFolders(false);
+            refusing.Stop();
 
-            Assert.Equal(new[] { "Error occured while selecting folder", "Error connecting", "Error connecting" }, status);
+            Assert.Equal(new[] { "Error occured while selecting folder", "Error connecting", "Error connecting", "Error connecting" }, status);
             Assert.Empty(navigated);
         }
 
@@ -140,6 +158,31 @@ namespace NuiBlue.Tests
             Assert.Equal("a.jpg", Path.GetFileName(downloaded[0].FilePath));
             Assert.Matches("^[0-9]+a\\.jpg$", Path.GetFileName(downloaded[1].FilePath));
             Assert.Equal(File.ReadAllBytes(a), File.ReadAllBytes(downloaded[1].FilePath));
+
+            // Every name the retry can pick is taken too: the file is skipped with a status.
+            string storage = Path.GetDirectoryName(downloaded[0].FilePath);
+            for (int prefix = 1; prefix < 2345; prefix++)
+                File.WriteAllBytes(Path.Combine(storage, prefix + "a.jpg"), new byte[0]);
+            controller.downloadData(false, BluetoothController.Type.image, null, "a.jpg");
+            Assert.Equal(2, downloaded.Count);
+            Assert.Equal("Error Occured", status.Last());
+        }
+
+        [Fact]
+        public void ALinkThatDropsWhileSearchingIsReported()
+        {
+            string file = phone.Add("~/sent.jpg", 10);
+            // The phone drops the link when it cannot list its folder.
+            Directory.Delete(phone.Root, true);
+            BluetoothController controller = Controller(Address, TestPhone.Pin);
+
+            controller.downloadData(false, BluetoothController.Type.image, null, null);
+            controller.uploadData(false, BluetoothController.Type.image, null, file);
+
+            Directory.CreateDirectory(phone.Root);
+            Assert.Equal(new[] { "Connection Error Occured", "Connection Error Occured" }, status);
+            Assert.Empty(downloaded);
+            Assert.Empty(uploaded);
         }
 
         [Fact]

@@ -337,16 +337,15 @@ namespace NuiBlue.Bluetooth
             {
                 List<String> addresses = new List<String>();
 
-                if (parameters.folder == null)
-                {
-                    // Its listing is discarded. The call only moves the session into the photo
-                    // folder so the PutFile calls that follow land there.
-                    findFolder(session, parameters.type);
-                }
-
-
                 try
                 {
+                    if (parameters.folder == null)
+                    {
+                        // Its listing is discarded. The call only moves the session into the photo
+                        // folder so the PutFile calls that follow land there.
+                        findFolder(session, parameters.type);
+                    }
+
                     int current = 1;
                     foreach (var file in parameters.files)
                     {
@@ -376,7 +375,7 @@ namespace NuiBlue.Bluetooth
             }
 
             // Always true here. The early return on a failed connect never reaches this point, and
-            // the client is not closed on that path.
+            // SessionHolder closes the client on that path.
             if (clientConnection != null)
                 clientConnection.closeConnection();
 
@@ -401,7 +400,14 @@ namespace NuiBlue.Bluetooth
             // folder is null.
             if (parameters.folder == null)
             {
-                files = findFolder(session, parameters.type);
+                try
+                {
+                    files = findFolder(session, parameters.type);
+                }
+                catch (Exception)
+                {
+                    _statusHandler(this, "Connection Error Occured");
+                }
             }
 
 
@@ -503,15 +509,22 @@ namespace NuiBlue.Bluetooth
                     catch (IOException ex)
                     {
                         // CreateNew fails when the name already exists. Prefixing a random 1 to
-                        // 2344 can still collide, and an IOException from the second open is not
-                        // caught.
+                        // 2344 can still collide, and then the file is skipped.
                         Random rand = new Random();
                         filename = Path.Combine(_storagePath, rand.Next(1, 2345) + localName);
                         if (!isInStorageFolder(filename))
                         {
                             continue;
                         }
-                        stream = new FileStream(filename, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                        try
+                        {
+                            stream = new FileStream(filename, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                        }
+                        catch (IOException)
+                        {
+                            _statusHandler(this, "Error Occured");
+                            continue;
+                        }
                     }
 
                     _statusHandler(this, "Transfering");
@@ -523,14 +536,14 @@ namespace NuiBlue.Bluetooth
                     catch (Exception ex)
                     {
                         _statusHandler(this, "Connection Error Occured");
+                        continue;
                     }
                     finally
                     {
                         stream.Dispose();
                     }
 
-                    // Raised even when the transfer failed, so the event can point at a partial or
-                    // empty local file.
+                    // Raised only when the transfer succeeded.
                     BluetoothEventArgs e = new BluetoothEventArgs(address.ToString(), filename, f.Name);
                     _dataDownloadedHandler(this, e);
                     

@@ -40,19 +40,29 @@ namespace NuiBlue.Bluetooth
             }
             catch (Exception e)
             {               
-                
+                // A session that did not connect is dropped, so callers report "Error connecting",
+                // and the client is closed here, since they return without closing it.
+                session = null;
+                client.Close();
             }
         }
 
         /// <summary>
         /// A session is disconnected before its stream's client is closed. Safe to call when the
-        /// connection failed, since session is null then.
+        /// connection failed, since session is null then, or when the link dropped.
         /// </summary>
         public void closeConnection()
         {
             if(session != null)
             {
-                session.Disconnect();
+                try
+                {
+                    session.Disconnect();
+                }
+                catch (Exception)
+                {
+                    // A dropped link cannot be disconnected; the session and client still close.
+                }
                 session.Dispose();               
             }
             if (client != null)
