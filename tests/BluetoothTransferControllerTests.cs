@@ -97,6 +97,11 @@ namespace NuiBlue.Tests
             Assert.Matches("^[0-9]+c\\.jpg$", Path.GetFileName(downloaded[2].FilePath));
             Assert.Equal(4, Directory.GetFiles(controller.StoragePath).Length);
 
+            BluetoothController unheard = new BluetoothController(Address, "unheard", TestPhone.Pin);
+            unheard.StatusUpdate += (sender, s) => status.Add(s);
+            unheard.quickDownload();
+            Assert.Equal(3, Directory.GetFiles(unheard.StoragePath).Length);
+
             phone.Stop();
             controller.quickDownload();
             Assert.Equal("connection error: make sure device is ready to receive request", status.Last());

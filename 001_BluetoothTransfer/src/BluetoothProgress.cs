@@ -263,6 +263,7 @@ namespace BluetoothTransfer
                 catch
                 {
                     StatusUpdate(this, "connection error");
+                    cli.Close();
                     return;
                 }
                 //bluetoooth connection established
@@ -327,7 +328,7 @@ namespace BluetoothTransfer
 
                      // This is raised only when every file was put without an exception. Any
                      // failure skips it and reports a status message instead.
-                     imageUploaded(this, address.ToString());    
+                     imageUploaded?.Invoke(this, address.ToString());    
                 }
                 catch(IOException ioe)
                 {
@@ -395,6 +396,7 @@ namespace BluetoothTransfer
             catch(Exception e)
             {
                 StatusUpdate(this, "connection error: make sure device is ready to receive request");
+                cli.Close();
                 return;
             }
             //bluetoooth connection established
@@ -470,31 +472,42 @@ namespace BluetoothTransfer
                 {
                     Random r = new Random();
                     // The retry prefixes a random number from 1 to 2344, e.g. "417photo.jpg". A
-                    // retry that hits an existing name throws out of this method, because this
-                    // second attempt is not wrapped.
+                    // retry that hits an existing name skips the file.
                     dpath = Path.Combine(storagePath, r.Next(1, 2345).ToString()+localName);
-                    fs = new FileStream(dpath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                    try
+                    {
+                        fs = new FileStream(dpath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                    }
+                    catch (IOException)
+                    {
+                        StatusUpdate(this, "Error Occured");
+                        continue;
+                    }
                     
                 }
 
                 StatusUpdate(this, "Transfering");
                 try
                 {
-                    // If the get fails, the stream is still closed and imageDownloaded is still
-                    // raised below for the partly written file.
+                    // If the get fails, the stream is still closed and the file is skipped
+                    // without imageDownloaded.
                     client.GetTo(fs, file.Name, null);
                     StatusUpdate(this, "Transfered");
                 }
                 catch(Exception e)
                 {
                     StatusUpdate(this, "Connection Error Occured");
+                    continue;
                 }
-                fs.Close();
+                finally
+                {
+                    fs.Close();
+                }
 
                 // UserId carries the device address. FilePath is the local copy, and FileName is
                 // the name reported by the device.
                 BluetoothEventArgs args = new BluetoothEventArgs(address.ToString(), dpath, file.Name);
-                imageDownloaded(this, args);
+                imageDownloaded?.Invoke(this, args);
 
                 fileCounter++;
                 // The counter is checked after it is incremented, so it is at least 1 here. A
