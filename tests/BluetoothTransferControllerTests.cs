@@ -8,7 +8,7 @@ using Xunit;
 namespace NuiBlue.Tests
 {
     /// <summary>
-    /// Part 001's controller, joined as the example joins it, against the stand-in phone.
+    /// BluetoothTransfer's controller, joined as the example joins it, against the stand-in phone.
     /// </summary>
     public sealed class BluetoothTransferControllerTests : IDisposable
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace NuiBlue.Tests
 {
     /// <summary>
-    /// Part 002's controller, joined as the example joins it, against the stand-in phone.
+    /// NuiBlue.Bluetooth's controller, joined as the example joins it, against the stand-in phone.
     /// </summary>
     public sealed class NuiBlueControllerTests : IDisposable
     {
