@@ -93,11 +93,9 @@ namespace BluetoothTransfer
         public enum Type { image, video, text }
 
         Environment.SpecialFolder specialFolder = Environment.SpecialFolder.MyPictures;
-        bool fileSwitch = false;
 
         int maxImages = 0;
 
-        int set = 0;
         /// <summary>
         /// Holds a list of picture folders
         /// </summary>
@@ -140,7 +138,7 @@ namespace BluetoothTransfer
             //check if directory exists else create one
             if (!Directory.Exists(storagePath))
             {
-                DirectoryInfo di = Directory.CreateDirectory(storagePath);
+                Directory.CreateDirectory(storagePath);
             }
 
                 Picturefolders = new List<string>();
@@ -273,15 +271,12 @@ namespace BluetoothTransfer
                 // session.
                 client.Connect(ObexConstant.Target.FolderBrowsing);
 
-                List<string> PicturesFolders = new List<string>();
-
                 //determine location of image folder
                 do
                 {
                     cont = false;
                     ObexFolderListing fal = client.GetFolderListing();
                     IList<ObexFolderItem> folderItems = fal.Folders;
-                    ObexFolderItem newFolder = null;
 
                     foreach (ObexFolderItem folderItem in folderItems)
                     {
@@ -292,7 +287,6 @@ namespace BluetoothTransfer
                             path = folderItem.Name;
                             StatusUpdate(this, path);
 
-                            newFolder = folderItem;
                             cont = true;
                         }
                     }
@@ -411,7 +405,6 @@ namespace BluetoothTransfer
                 cont = false;
                 ObexFolderListing fal = client.GetFolderListing();
                 IList<ObexFolderItem> folderItems = fal.Folders;
-                ObexFolderItem newFolder = null;
 
                 foreach (ObexFolderItem folderItem in folderItems)
                 {
@@ -420,7 +413,6 @@ namespace BluetoothTransfer
                         path = folderItem.Name;
                         StatusUpdate(this, path);
 
-                        newFolder = folderItem;
                         cont = true;
                     }
                 }

@@ -202,7 +202,7 @@ namespace NuiBlue.Bluetooth
                 _storagePath = Path.Combine(_storagePath, "bluetoothData", DateTime.Today.ToShortDateString());
                 if (!Directory.Exists(_storagePath))
                 {
-                    DirectoryInfo path = Directory.CreateDirectory(_storagePath);
+                    Directory.CreateDirectory(_storagePath);
                 }
                 // Only one file name is passed. A null file downloads every image in the found
                 // folder, up to maxFiles.
@@ -332,11 +332,9 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             if (parameters.files.Length > 0)
             {
-                List<String> addresses = new List<String>();
-
                 try
                 {
                     if (parameters.folder == null)
@@ -392,7 +390,7 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             ObexFolderListing files = null;
             List<ObexFileItem> fileItems = new List<ObexFileItem>();
 
@@ -577,9 +575,8 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             ObexFolderListing folder = null;
-            List<ObexFileItem> fileItems = new List<ObexFileItem>();
             try
             {
                 // Returns the session to the phone's root before listing. A fresh session reaches
@@ -629,9 +626,8 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             ObexFolderListing folder = null;
-            List<ObexFileItem> fileItems = new List<ObexFileItem>();
             try
             {              
                 folder = session.GetFolderListing();
@@ -672,9 +668,8 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             ObexFolderListing folder = null;
-            List<ObexFileItem> fileItems = new List<ObexFileItem>();
             try
             {
                 // The full path is replayed one segment at a time from the root, because each call
@@ -730,9 +725,8 @@ namespace NuiBlue.Bluetooth
                 _statusHandler(this, "Error connecting");
                 return;
             }
-            ObexClientSession session = (ObexClientSession)clientConnection.session;
+            ObexClientSession session = clientConnection.session;
             ObexFolderListing folder = null;
-            List<ObexFileItem> fileItems = new List<ObexFileItem>();
             try
             {
                 // parameters.navigatedFolders is never null from the public folderUp, but the
@@ -821,7 +815,6 @@ namespace NuiBlue.Bluetooth
 
                 listing = session.GetFolderListing();
                 var folderItems = listing.Folders;
-                ObexFolderItem currentFolder = null;
 
                 foreach (var folder in folderItems)
                 {
@@ -831,7 +824,6 @@ namespace NuiBlue.Bluetooth
                     {
 
                         pathTo = folder.Name;
-                        currentFolder = folder;
                         run = true;
                     }
 
