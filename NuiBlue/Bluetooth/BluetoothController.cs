@@ -597,10 +597,10 @@ namespace NuiBlue.Bluetooth
                 }
                 // Listing events carry no file path or file name. Only the folders and files lists
                 // are filled.
-                BluetoothEventArgs ex = new BluetoothEventArgs(address.ToString(), null, null);
-                ex.setFolders(folderArray);
-                ex.setFiles(fileArray);
-                _navigatedHandler(this, ex);
+                BluetoothEventArgs args = new BluetoothEventArgs(address.ToString(), null, null);
+                args.setFolders(folderArray);
+                args.setFiles(fileArray);
+                _navigatedHandler(this, args);
             }
             catch (Exception ex)
             {
@@ -643,10 +643,10 @@ namespace NuiBlue.Bluetooth
                 {                    
                     fileArray[i] = files[i].Name;
                 }
-                BluetoothEventArgs ex = new BluetoothEventArgs(address.ToString(),null,null);
-                ex.setFolders(folderArray);
-                ex.setFiles(fileArray);
-                _navigatedHandler(this, ex);
+                BluetoothEventArgs args = new BluetoothEventArgs(address.ToString(),null,null);
+                args.setFolders(folderArray);
+                args.setFiles(fileArray);
+                _navigatedHandler(this, args);
             }
             catch (Exception ex)
             {
@@ -693,10 +693,10 @@ namespace NuiBlue.Bluetooth
                 {
                     fileArray[i] = files[i].Name;
                 }
-                BluetoothEventArgs ex = new BluetoothEventArgs(address.ToString(), null, null);
-                ex.setFolders(folderArray);
-                ex.setFiles(fileArray);
-                _navigatedHandler(this, ex);
+                BluetoothEventArgs args = new BluetoothEventArgs(address.ToString(), null, null);
+                args.setFolders(folderArray);
+                args.setFiles(fileArray);
+                _navigatedHandler(this, args);
             }
             catch (Exception ex)
             {
@@ -748,10 +748,10 @@ namespace NuiBlue.Bluetooth
                 {
                     fileArray[i] = files[i].Name;
                 }
-                BluetoothEventArgs ex = new BluetoothEventArgs(address.ToString(), null, null);
-                ex.setFolders(folderArray);
-                ex.setFiles(fileArray);
-                _navigatedHandler(this, ex);
+                BluetoothEventArgs args = new BluetoothEventArgs(address.ToString(), null, null);
+                args.setFolders(folderArray);
+                args.setFiles(fileArray);
+                _navigatedHandler(this, args);
             }
             catch (Exception ex)
             {

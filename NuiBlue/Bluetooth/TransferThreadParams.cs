@@ -11,7 +11,7 @@ namespace NuiBlue.Bluetooth
     {
         private BluetoothController.Type _type;
         private SessionHolder _session;
-        private List<string> _folders;
+        private List<string> _navigatedFolders;
         private string _folder;
         private string _file;
         private String[] _files;
@@ -24,7 +24,7 @@ namespace NuiBlue.Bluetooth
         /// opens a new one.
         /// </summary>
         public SessionHolder session { get { return _session; } set { _session = value; } }
-        public List<string> navigatedFolders { get { return _folders; } set { _folders = value; } }
+        public List<string> navigatedFolders { get { return _navigatedFolders; } set { _navigatedFolders = value; } }
         public String folder { get { return _folder; } set { _folder = value; } }
         public String file { get { return _file; } set { _file = value; } }
         public String[] files { get { return _files; } set { _files = value; } }
